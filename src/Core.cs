@@ -4,6 +4,8 @@ using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(CrowbarShop.Core), "CrowbarShop", "1.0.0", "CrowbarShop")]
+
 namespace CrowbarShop
 {
     /// <summary>
