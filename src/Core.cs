@@ -19,7 +19,10 @@ namespace CrowbarShop
         public override void OnInitializeMelon()
         {
             ModPreferences.Initialize();
-            ApplyPatches();
+            if (ModPreferences.Enabled)
+            {
+                ApplyPatches();
+            }
             MelonLogger.Msg("[CrowbarShop] loaded");
         }
 
@@ -49,7 +52,7 @@ namespace CrowbarShop
 
         public override void OnUpdate()
         {
-            if (Hub.s == null)
+            if (!ModPreferences.Enabled || Hub.s == null)
             {
                 return;
             }

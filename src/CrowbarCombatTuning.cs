@@ -2,7 +2,9 @@ using System;
 using System.Reflection;
 using Bifrost;
 using Bifrost.Cooked;
+using HarmonyLib;
 using MelonLoader;
+using Mimic.Actors;
 
 namespace CrowbarShop
 {
@@ -136,6 +138,34 @@ namespace CrowbarShop
             }
 
             field.SetValue(instance, value);
+        }
+    }
+
+    [HarmonyPatch(typeof(ProtoActor), "ActiveAttack")]
+    internal static class ActiveAttackPatch
+    {
+        /// <summary>
+        /// Scales the crowbar's HP change on a monster by its MonsterDamageMultipliers entry. Any
+        /// exception falls through to the original method with the change unscaled.
+        /// </summary>
+        private static void Prefix(SkillSequenceInfo sequence, ProtoActor target, ref long hpChange)
+        {
+            try
+            {
+                string monster = target?.MonsterData?.Name;
+                if (sequence?.MasterID != 18006 || monster == null)
+                {
+                    return;
+                }
+
+                float multiplier = ModPreferences.GetMonsterDamageMultiplier(monster);
+                long scaled = (long)Math.Round(hpChange * (double)multiplier);
+                ModPreferences.Log($"[CrowbarShop] 撬棍命中 {monster}：{hpChange}×{multiplier} = {scaled}");
+                hpChange = scaled;
+            }
+            catch
+            {
+            }
         }
     }
 }

@@ -109,11 +109,27 @@ namespace Mimic.Actors
         public ItemMasterInfo MasterInfo;
     }
 
+    public class MonsterData
+    {
+        public string Name;
+    }
+
     public class ProtoActor
     {
         public InventoryItem SelectedItem;
+        public MonsterData MonsterData;
+        public long Hp;
 
         public InventoryItem GetSelectedInventoryItem() => SelectedItem;
+
+        /// <summary>
+        /// The game's hit settlement: adds the sequence's HP change, negative for damage, to the target.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ActiveAttack(SkillSequenceInfo sequence, ProtoActor target, long hpChange)
+        {
+            target.Hp += hpChange;
+        }
     }
 }
 

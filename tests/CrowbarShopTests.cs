@@ -65,6 +65,19 @@ namespace CrowbarShop.Tests
         {
             Assert.Single(Harmony.GetPatchInfo(AccessTools.Method(typeof(LootingLevelObject), "CanGrap")).Prefixes);
             Assert.Single(Harmony.GetPatchInfo(AccessTools.Method(typeof(MaintenanceScene), "Start")).Prefixes);
+            Assert.Single(Harmony.GetPatchInfo(AccessTools.Method(typeof(ProtoActor), "ActiveAttack")).Prefixes);
+        }
+
+        [Fact]
+        public void Enabled_FalseAppliesNoPatchesAndDoesNothingPerFrame()
+        {
+            Set("_enabled", false);
+            new Core().OnInitializeMelon();
+            Assert.Single(Harmony.GetPatchInfo(AccessTools.Method(typeof(LootingLevelObject), "CanGrap")).Prefixes);
+            StartGame();
+            RunFrames(20);
+            Assert.False(_excel.ShopGroupDict.ContainsKey(990001));
+            Assert.True(_crowbar.ForbidChange);
         }
 
         [Fact]
@@ -131,6 +144,15 @@ namespace CrowbarShop.Tests
             StartGame();
             RunFrames(11);
             Assert.Single(_sequence.AbnormalMasterIDs);
+        }
+
+        [Fact]
+        public void ActiveAttackPatch_ScalesOnlyCrowbarHitsOnNamedMonsters()
+        {
+            Set("_monsterDamageMultipliers", "mimic=1.5");
+            Assert.Equal(-81, Hit(_sequence, "Mimic"));
+            Assert.Equal(-54, Hit(_sequence, "Crawler"));
+            Assert.Equal(-54, Hit(new SkillSequenceInfo { MasterID = 20010 }, "mimic"));
         }
 
         [Fact]
@@ -224,6 +246,13 @@ namespace CrowbarShop.Tests
 
         private static ProtoActor Holding(ItemMasterInfo item) =>
             new ProtoActor { SelectedItem = new InventoryItem { MasterInfo = item } };
+
+        private static long Hit(SkillSequenceInfo sequence, string monster)
+        {
+            var target = new ProtoActor { MonsterData = new MonsterData { Name = monster } };
+            new ProtoActor().ActiveAttack(sequence, target, -54);
+            return target.Hp;
+        }
 
         private static VendingMachineLevelObject LoadScene(bool withMachine)
         {

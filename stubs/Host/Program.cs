@@ -73,6 +73,16 @@ var looting = new LootingLevelObject();
 Console.WriteLine("CanGrap holding the crowbar: " + looting.CanGrap(Holding(crowbar)));
 Console.WriteLine("CanGrap holding item 3100: " + looting.CanGrap(Holding(lantern)));
 
+Console.WriteLine("== A player hits monsters");
+var player = Holding(crowbar);
+var otherSequence = new SkillSequenceInfo { MasterID = 20010, MutableValue = -30 };
+foreach (var (name, hit) in new[] { ("mimic", sequence), ("HeavyD", sequence), ("Crawler", sequence), ("mimic", otherSequence) })
+{
+    var monster = new ProtoActor { MonsterData = new MonsterData { Name = name }, Hp = 300 };
+    player.ActiveAttack(hit, monster, hit.MutableValue);
+    Console.WriteLine($"Sequence {hit.MasterID} hits {name}: HP 300 -> {monster.Hp}");
+}
+
 Console.WriteLine("== The crowbar on display is destroyed");
 foreach (var root in Machines().Select(m => Traverse.Create(m).Field<Transform>("vendingMachineItemRoot").Value))
 {
