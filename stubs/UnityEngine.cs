@@ -98,7 +98,6 @@ namespace UnityEngine
 
             var gameObject = (GameObject)obj;
             gameObject.transform.parent = null;
-            gameObject.transform._destroyed = true;
             GameObject.Live.Remove(gameObject);
             foreach (var c in gameObject.Components.ToList())
             {
