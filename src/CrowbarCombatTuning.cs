@@ -58,7 +58,7 @@ namespace CrowbarShop
                             var value = element.Value;
                             if (value != null && value.SkillTargetEffectId == 40008)
                             {
-                                SetField(typeof(IAbnormalElementInfo), value, "SkillTargetEffectId", 0);
+                                SetField(value.GetType(), value, "SkillTargetEffectId", 0);
                             }
                         }
                     }

@@ -63,15 +63,18 @@ namespace Bifrost.Cooked
         MoveSpeed
     }
 
-    public abstract class IAbnormalElementInfo
+    public interface IAbnormalElementInfo
     {
-        public int SkillTargetEffectId;
+        int SkillTargetEffectId { get; }
     }
 
     public class AbnormalStatsElementInfo : IAbnormalElementInfo
     {
+        public int SkillTargetEffectId;
         public MutableStatType MutableStatType;
         public long Value;
+
+        int IAbnormalElementInfo.SkillTargetEffectId => SkillTargetEffectId;
     }
 
     public class AbnormalInfo
