@@ -78,6 +78,7 @@ namespace CrowbarShop.Tests
             RunFrames(20);
             Assert.False(_excel.ShopGroupDict.ContainsKey(990001));
             Assert.True(_crowbar.ForbidChange);
+            Assert.Equal((-90L, 1000), (_sequence.MutableValue, _skill.Cooltime));
         }
 
         [Fact]
