@@ -40,7 +40,7 @@ namespace CrowbarShop
         {
             if (!excel.SkillSequenceInfoDict.TryGetValue(18006, out SkillSequenceInfo sequence) || sequence == null)
             {
-                MelonLogger.Warning($"[CrowbarShop] 找不到技能序列 {18006}。");
+                MelonLogger.Warning("[CrowbarShop] 找不到技能序列 18006。");
                 return;
             }
 
@@ -72,7 +72,7 @@ namespace CrowbarShop
                 {
                     sequence.AbnormalMasterIDs = sequence.AbnormalMasterIDs.Add(20001);
                 }
-                MelonLogger.Msg($"[CrowbarShop] 撬棍序列 {18006}：伤害 {ModPreferences.EffectiveDamage}（{ModPreferences.Damage}×{ModPreferences.DamageMultiplier}，走 ActiveAttack 结算），冷却 {ModPreferences.EffectiveCooldownMs}ms，反馈 {40007}，硬直 {ModPreferences.HitStun}");
+                MelonLogger.Msg($"[CrowbarShop] 撬棍序列 18006：伤害 {ModPreferences.EffectiveDamage}（{ModPreferences.Damage}×{ModPreferences.DamageMultiplier}，走 ActiveAttack 结算），冷却 {ModPreferences.EffectiveCooldownMs}ms，反馈 40007，硬直 {ModPreferences.HitStun}");
             }
             catch (Exception ex)
             {

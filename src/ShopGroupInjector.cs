@@ -65,7 +65,7 @@ namespace CrowbarShop
                 setter.Invoke(excel, new object[] { groups });
                 _injected = true;
                 MelonLogger.Msg(
-                    $"[CrowbarShop] 商店组 {groupId}：物品 {2900}，价格 {ModPreferences.Price}");
+                    $"[CrowbarShop] 商店组 {groupId}：物品 2900，价格 {ModPreferences.Price}");
                 return true;
             }
             catch (Exception ex)

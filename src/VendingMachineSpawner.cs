@@ -37,7 +37,7 @@ namespace CrowbarShop
 
             ShopGroupField.SetValue(machine, 990001);
             CrowbarDisplay.Attach(machine);
-            ModPreferences.Log($"[CrowbarShop] 撬棒售货机已{(replace ? "替换" : "放置")}：位置 {machine.transform.position}，商店组 {990001}");
+            ModPreferences.Log($"[CrowbarShop] 撬棒售货机已{(replace ? "替换" : "放置")}：位置 {machine.transform.position}，商店组 990001");
         }
     }
 }
