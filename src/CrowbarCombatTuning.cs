@@ -51,9 +51,9 @@ namespace CrowbarShop
                 if (ModPreferences.HitFeedback)
                 {
                     SetField(typeof(SkillSequenceInfo), sequence, "SkillTagetEffectId", 40007);
-                    if (excel.AbnormalDict.TryGetValue(18006, out AbnormalInfo abnormalForHitFeedback) && abnormalForHitFeedback != null)
+                    if (excel.AbnormalDict.TryGetValue(18006, out AbnormalInfo abnormal) && abnormal != null)
                     {
-                        foreach (var element in abnormalForHitFeedback.ElementList)
+                        foreach (var element in abnormal.ElementList)
                         {
                             var value = element.Value;
                             if (value != null && value.SkillTargetEffectId == 40008)
@@ -86,14 +86,14 @@ namespace CrowbarShop
         /// </summary>
         private static void ApplyDamage(ExcelDataManager excel)
         {
-            if (!excel.AbnormalDict.TryGetValue(18006, out AbnormalInfo damage) || damage == null)
+            if (!excel.AbnormalDict.TryGetValue(18006, out AbnormalInfo abnormal) || abnormal == null)
             {
                 return;
             }
 
             try
             {
-                foreach (var element in damage.ElementList)
+                foreach (var element in abnormal.ElementList)
                 {
                     if (element.Value is AbnormalStatsElementInfo stats && stats.MutableStatType == MutableStatType.Hp)
                     {
